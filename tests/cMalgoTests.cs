@@ -45,4 +45,39 @@ public class cMalgoTests
         Assert.Equal(0, m.matdata_load("data.mat"));//变量名重复
         Assert.Equal("请载入正确格式的Mat数据：data.mat", m.geterr());
     }
+
+    private static void near(double[,] want, double[,] got)
+    {
+        Assert.Equal(want.GetLength(0), got.GetLength(0));
+        Assert.Equal(want.GetLength(1), got.GetLength(1));
+        for (int i = 0; i < want.GetLength(0); i++)
+            for (int j = 0; j < want.GetLength(1); j++) Assert.Equal(want[i, j], got[i, j], 9);
+    }
+
+    [Fact]
+    public void Data_pro_methods()
+    {
+        cMalgo m = start();
+        double[,] x = { { 1, 2, 4, 7, 11 } };
+        Assert.Same(x, m.Data_pro(x, "NONE", 0, ""));
+        near(new double[,] { { 0.5, 1.5, 2.5, 3.5, 2 } }, m.Data_pro(x, "D1st", 3, ""));
+        near(new double[,] { { 0.5, 1, 1, -0.25, -0.75 } }, m.Data_pro(x, "D2st", 3, ""));
+        near(new double[,] { { 2, 2, 2 } }, m.Data_pro(new double[,] { { 4, 0, 2 } }, "WT", 1, "haar"));
+        near(new double[,] { { 2, 3.5, 5 }, { 2, 3.5, 5 } }, m.Data_pro(new double[,] { { 1, 2, 3 }, { 3, 5, 7 } }, "MSC", 0, ""));
+        near(new double[,] { { -1, 0, 1 } }, m.Data_pro(new double[,] { { 1, 2, 3 } }, "SNV", 0, ""));
+        near(new double[,] { { 0, 0.25, 1 } }, m.Data_pro(new double[,] { { 2, 4, 10 } }, "MMS", 0, ""));
+    }
+
+    [Fact]
+    public void Data_pro_errors()
+    {
+        cMalgo m = start();
+        double[,] x = { { 1, 2, 4, 7 } };
+        Assert.Null(m.Data_pro(x, "D1st", 2, ""));
+        Assert.StartsWith("调用算法D1st出错：", m.geterr());
+        Assert.Null(m.Data_pro(x, "WT", 1, "sym5"));
+        Assert.StartsWith("调用算法D_noise出错：", m.geterr());
+        Assert.Null(m.Data_pro(x, "XYZ", 3, ""));
+        Assert.Equal("", m.geterr());
+    }
 }
