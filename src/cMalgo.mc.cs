@@ -121,12 +121,42 @@ namespace Malgo
 
 
 
+        //调入模型：取出matdata_load存入g_ms中指定名称的模型结构体，读取模型参数
+        public int model_load(string name)
+        {
+            hasmodel = false;
+            try
+            {
+                model = g_ms[name];
+                code = Get_stru_val(model, "code").ToString();
+                Pretreatment = Get_stru_val(model, "Pretreatment").ToString();
+                xfun = Get_stru_val(model, "xfun").ToString();
+                prenw = (int)Get_stru_numval(model, "prenw")[0, 0];
+                lv = (int)Get_stru_numval(model, "lv")[0, 0];
+                k = (int)Get_stru_numval(model, "k")[0, 0];
+                R = Get_stru_numval(model, "R");
+                RMSE = Get_stru_numval(model, "RMSE");
+                rmse = Get_stru_numval(model, "rmse");
+                r = Get_stru_numval(model, "r");
+                rr = Get_stru_numval(model, "rr");
+                MAE = Get_stru_numval(model, "MAE");
+                RSD = Get_stru_numval(model, "RSD");
+                hasmodel = true;
+            }
+            catch //模型数据不正确
+            {
+                lasterr = "请载入正确格式的模型数据：" + name;
+                return 0;
+            }
+            lasterr = "";
+            return 1;
+        }
+
         //
         //调用定量算法模式预测指定测试数据
         public int redict_data(double[,] testx, ref double[,] ypred)
         {
-            // hasmodel starts false and nothing shown sets it, so this returns 0 until the flag is
-            // set elsewhere.
+            // hasmodel is set only by model_load, so this returns 0 until a model is loaded.
             if (!hasmodel)
             {
                 lasterr = "请先调入模型数据！";

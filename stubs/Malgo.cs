@@ -230,7 +230,11 @@ namespace Malgorithm
         //最小最大归一化：(row - min)/(max - min)
         public void MMS(int numArgsOut, ref MWArray[] argsOut, MWArray[] argsIn)
         {
-            argsOut[0] = rows(argsIn[0], r => r.Select(v => (v - r.Min()) / (r.Max() - r.Min())).ToArray());
+            argsOut[0] = rows(argsIn[0], r =>
+            {
+                double min = r.Min(), max = r.Max();
+                return r.Select(v => (v - min) / (max - min)).ToArray();
+            });
         }
 
         //PLS预测：Ypred = X*B + b0，每个组分一列

@@ -80,4 +80,25 @@ public class cMalgoTests
         Assert.Null(m.Data_pro(x, "XYZ", 3, ""));
         Assert.Equal("", m.geterr());
     }
+
+    [Fact]
+    public void redict_data_with_pls_and_random_forest()
+    {
+        cMalgo m = start();
+        double[,] x = { { 1, 3, 5 }, { 3, -1, 0 } }, y = null;
+        Assert.Equal(0, m.redict_data(x, ref y));
+        Assert.Equal("请先调入模型数据！", m.geterr());
+        Assert.Equal(1, m.matdata_load("model.mat"));
+        Assert.Equal(1, m.model_load("pls"));//预处理为MMS
+        Assert.Equal(1, m.redict_data(x, ref y));
+        near(new double[,] { { 6, 10.5 }, { 3, 10 } }, y);
+        Assert.Equal(0, m.redict_data(new double[,] { { 1, 2 } }, ref y));
+        Assert.StartsWith("调用算法PLS预测出错：", m.geterr());
+        Assert.Equal(1, m.model_load("rf"));
+        Assert.Equal(1, m.redict_data(x, ref y));
+        near(new double[,] { { 6.5 }, { 10.5 } }, y);
+        Assert.Equal(0, m.model_load("nope"));
+        Assert.Equal("请载入正确格式的模型数据：nope", m.geterr());
+        Assert.Equal(0, m.redict_data(x, ref y));
+    }
 }
