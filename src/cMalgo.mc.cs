@@ -22,8 +22,8 @@ namespace Malgo
         public static string lasterr; //最后错误信息
         /// <summary>
         /// This dictionary is never created in the shown code, so it must be assigned before
-        /// matdata_load is called. Keys are MAT variable names, and each name may be stored only
-        /// once.
+        /// matdata_load is called. Keys are MAT variable names; a later load of the same name
+        /// replaces the stored value.
         /// </summary>
         public static Dictionary<string, MWArray> g_ms;//全局结构体储存空间，存储Mat文件中导入的变量
 
@@ -88,7 +88,7 @@ namespace Malgo
                 MWArray[] argin = new MWArray[] { filename };
                 MWArray[] argout = new MWArray[2];//argout={stri,strb}
                 // loada needs gmc, so malgoinit must have returned 1 first. g_ms must also be
-                // created before this call, or the Add below fails and is reported as a format
+                // created before this call, or storing below fails and is reported as a format
                 // error.
                 gmc.loada(2, ref argout, argin);//stri: 结构体对象
                 MWArray stri = argout[0];
@@ -103,10 +103,7 @@ namespace Malgo
                     MWArray[] arg_out = new MWArray[1];
                     gmc.Getvar(1, ref arg_out, args);
                     MWArray gst = arg_out[0];//提取结构体中指定的变量
-                    // Dictionary.Add throws on a key it already holds, so loading a second file
-                    // that repeats a variable name lands in the catch and returns 0. Variables
-                    // added before the duplicate stay in g_ms.
-                    g_ms.Add(strb, gst);//存入结构体全局数组变量中，以备后续调用
+                    g_ms[strb] = gst;//存入结构体全局数组变量中，以备后续调用，同名变量以新载入的为准
                 }
             }
             catch //数据格式不正确
@@ -165,15 +162,15 @@ namespace Malgo
 
             // Preprocessing runs first with the model's own Pretreatment, prenw and xfun, so test
             // spectra get the same treatment as the training data. A null return from Data_pro is
-            // cast and sent on, and the failure then surfaces as a prediction error whose message
-            // replaces the one Data_pro left in lasterr.
-            MWArray[] argin = new MWArray[] { (MWNumericArray)Data_pro(testx, Pretreatment, prenw, xfun), model };
+            // cast and sent on inside the try, and the failure then surfaces as a prediction error
+            // whose message replaces the one Data_pro left in lasterr.
             MWNumericArray pred;
             //调用定量算法，每次预测结果为一列，返回所有结果
             MWArray[] argout = new MWArray[1];
             //argout: Ypred-返回的预测值结果矩阵
             try
             {
+                MWArray[] argin = new MWArray[] { (MWNumericArray)Data_pro(testx, Pretreatment, prenw, xfun), model };
                 // Only the exact string "PLS" selects PLS, and every other value of code,
                 // including null, goes to random-forest prediction.
                 if (code == "PLS")

@@ -20,6 +20,8 @@ public class cMalgoTests
     {
         cMalgo m = start();
         Assert.Equal(1, m.matdata_load("data.mat"));
+        cMalgo.g_ms["a"] = null;
+        Assert.Equal(1, m.matdata_load("data.mat"));//重复载入，同名变量取新值
         Assert.Equal("", m.geterr());
         Assert.Equal(new double[,] { { 1, -2, 3 }, { 4, 5, -6 } }, cMalgo.g_ms["a"].ToArray());
         Assert.Equal("光谱abc", cMalgo.g_ms["s"].ToString());
@@ -41,9 +43,6 @@ public class cMalgoTests
         File.WriteAllText(bad, "not a mat file");
         Assert.Equal(0, m.matdata_load(bad));
         Assert.Equal("请载入正确格式的Mat数据：" + bad, m.geterr());
-        Assert.Equal(1, m.matdata_load("data.mat"));
-        Assert.Equal(0, m.matdata_load("data.mat"));//变量名重复
-        Assert.Equal("请载入正确格式的Mat数据：data.mat", m.geterr());
     }
 
     private static void near(double[,] want, double[,] got)
