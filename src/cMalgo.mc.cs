@@ -242,8 +242,8 @@ namespace Malgo
                 case "D1st":
                     // The window size inw is passed as a MATLAB scalar. D2st and WT below reuse
                     // this variable for the same purpose.
-                    MWNumericArray D1st = new MWNumericArray(inw);
-                    argin = new MWArray[] { new MWNumericArray(asx), D1st };//equalData为拉直的光谱矩阵
+                    MWNumericArray window = new MWNumericArray(inw);
+                    argin = new MWArray[] { new MWNumericArray(asx), window };//equalData为拉直的光谱矩阵
                     MWArray[] argout = new MWArray[1];//argout对为输出
                     try
                     {
@@ -259,8 +259,8 @@ namespace Malgo
                         break;
                     }
                 case "D2st":
-                    D1st = new MWNumericArray(inw);
-                    argin = new MWArray[] { new MWNumericArray(asx), D1st };//equalData为拉直的光谱矩阵
+                    window = new MWNumericArray(inw);
+                    argin = new MWArray[] { new MWNumericArray(asx), window };//equalData为拉直的光谱矩阵
                     argout = new MWArray[1];//argout对为输出
                     try
                     {
@@ -274,11 +274,11 @@ namespace Malgo
                         break;
                     }
                 case "WT":
-                    D1st = new MWNumericArray(inw);//窗口数
+                    window = new MWNumericArray(inw);//窗口数
                     // xfun names the wavelet and is used only by WT. It is ignored by the other
                     // methods.
                     MWCharArray mwc = new MWCharArray(xfun);//小波函数
-                    argin = new MWArray[] { new MWNumericArray(asx), D1st, mwc };//equalData为拉直的光谱矩阵
+                    argin = new MWArray[] { new MWNumericArray(asx), window, mwc };//equalData为拉直的光谱矩阵
                     argout = new MWArray[1];//argout对为输出
                     try
                     {
