@@ -176,7 +176,7 @@ namespace Malgo
                 if (code == "PLS")
                 {
                     gmc.pls_mpro(1, ref argout, argin);
-                    pred = (MWNumericArray)(argout[0]).ToArray();
+                    pred = (MWNumericArray)argout[0];
 
                     /* 返回矩阵数据 */
                     ypred = (double[,])pred.ToArray();
@@ -184,7 +184,7 @@ namespace Malgo
                 else//其余情况调用随机森林回归预测
                 {
                     gmc.regRF_predict(1, ref argout, argin);
-                    pred = (MWNumericArray)(argout[0]).ToArray();
+                    pred = (MWNumericArray)argout[0];
 
                     /* 返回矩阵数据 */
                     ypred = (double[,])pred.ToArray();
@@ -248,7 +248,7 @@ namespace Malgo
                     try
                     {
                         gmc.D1st(1, ref argout, argin);
-                        result = (MWNumericArray)(argout[0]).ToArray();
+                        result = (MWNumericArray)argout[0];
                         return (double[,])result.ToArray();
                     }
                     catch (Exception e)
@@ -265,7 +265,7 @@ namespace Malgo
                     try
                     {
                         gmc.D2st(1, ref argout, argin);
-                        result = (MWNumericArray)(argout[0]).ToArray();
+                        result = (MWNumericArray)argout[0];
                         return (double[,])result.ToArray();
                     }
                     catch (Exception e)
@@ -283,7 +283,7 @@ namespace Malgo
                     try
                     {
                         gmc.D_noise(1, ref argout, argin);
-                        result = (MWNumericArray)(argout[0]).ToArray();
+                        result = (MWNumericArray)argout[0];
                         return (double[,])result.ToArray();
                     }
                     catch (Exception e)
@@ -297,7 +297,7 @@ namespace Malgo
                     try
                     {
                         gmc.msc(1, ref argout, argin);
-                        result = (MWNumericArray)(argout[0]).ToArray();
+                        result = (MWNumericArray)argout[0];
                         return (double[,])result.ToArray();
                     }
                     catch (Exception e)
@@ -311,7 +311,7 @@ namespace Malgo
                     try
                     {
                         gmc.snv(1, ref argout, argin);
-                        result = (MWNumericArray)(argout[0]).ToArray();
+                        result = (MWNumericArray)argout[0];
                         return (double[,])result.ToArray();
                     }
                     catch (Exception e)
@@ -325,7 +325,7 @@ namespace Malgo
                     try
                     {
                         gmc.MMS(1, ref argout, argin);
-                        result = (MWNumericArray)(argout[0]).ToArray();
+                        result = (MWNumericArray)argout[0];
                         return (double[,])result.ToArray();
                     }
                     catch (Exception e)
