@@ -21,7 +21,7 @@ namespace Malgo
         /// </summary>
         public static string lasterr; //最后错误信息
         /// <summary>
-        /// This dictionary is never created in the shown code, so it must be assigned before
+        /// This dictionary is not created by cMalgo, so the caller must assign it before
         /// matdata_load is called. Keys are MAT variable names; a later load of the same name
         /// replaces the stored value.
         /// </summary>
